@@ -116,9 +116,8 @@ namespace ZalriDor.CustomInstallLib
 
             if (appManager != null)
             {
-                // Paths are quoted because install folders may contain spaces. Each ini file is
-                // passed as its own quoted argument.
-                string quotedAppManager = "\"" + appManager + "\"";
+                // Each ini file is passed as its own quoted argument because install folders may
+                // contain spaces. The manager's path is the file name itself and needs no quotes.
                 string quotedIniFile = "\"" + GetIniFile("VoiceTwister.ini") + "\"";
                 // IsCFInstalled also returns false when no device connection can be made, so in
                 // that case the runtime ini is always added.
@@ -126,7 +125,7 @@ namespace ZalriDor.CustomInstallLib
                 {
                     quotedIniFile += " \"" + GetIniFile("CFv35.ini") + "\"";
                 }
-                Process pr = Process.Start(quotedAppManager, quotedIniFile);
+                Process pr = Process.Start(appManager, quotedIniFile);
                 if (pr != null)
                 {
                     // Waits for the manager to create its window before looking it up by class
@@ -186,10 +185,9 @@ namespace ZalriDor.CustomInstallLib
 
         private string GetIniFile(string iniFile)
         {
-            string path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
-            string iniFilePath = Path.Combine(path, iniFile);
+            string path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
-            return iniFilePath.Replace(@"file:\", string.Empty);
+            return Path.Combine(path, iniFile);
         }
 
         /// <summary>

@@ -138,6 +138,7 @@ namespace ZalriDor.CustomInstallLib
                     // Blocks the installer until the manager exits, so setup does not finish while
                     // the device install is still running.
                     pr.WaitForExit();
+                    pr.Dispose();
                 }
             }
             base.OnAfterInstall(savedState);

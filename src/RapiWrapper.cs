@@ -34,6 +34,13 @@ namespace ZalriDor.CustomInstallLib
 
         private const short ERROR_NO_MORE_FILES = 18;
 
+        private const uint WAIT_OBJECT_0 = 0;
+
+        /// <summary>
+        /// How long Init waits, in milliseconds, for the connection to a device to be made.
+        /// </summary>
+        private const uint _initTimeout = 5000;
+
         #endregion
 
         #region Struct definitions
@@ -106,6 +113,10 @@ namespace ZalriDor.CustomInstallLib
         private static extern uint CeRegQueryValueEx(uint hKey, string lpValueName, int lpReserved,
             ref int lpType, ref uint pValue, ref int lpchData);
 
+        // From winbase.h
+        [DllImport("kernel32.dll")]
+        private static extern uint WaitForSingleObject(IntPtr hHandle, uint dwMilliseconds);
+
         #endregion
 
         #region Members
@@ -126,9 +137,10 @@ namespace ZalriDor.CustomInstallLib
             // RAPI checks cbsize against its own struct size, so it must be set before the call.
             init.cbsize = Marshal.SizeOf(init);
             CeRapiInitEx(ref init);	// perform RAPI initialization.
-            // Success is judged only by hrRapiInit being zero. Any other result leaves the wrapper
+            // hrRapiInit is set only when heRapiInit is signalled, so success needs that signal in
+            // time and then hrRapiInit being zero. Any other result leaves the wrapper
             // uninitialised, so Uninit does nothing.
-            _initHandle = (0 == init.hrRapiInit);
+            _initHandle = (WAIT_OBJECT_0 == WaitForSingleObject(init.heRapiInit, _initTimeout)) && (0 == init.hrRapiInit);
             return _initHandle;
         }
 
@@ -188,7 +200,7 @@ namespace ZalriDor.CustomInstallLib
                     res = CeRegEnumValue(key, index++, name, ref nameLength, 0, ref type, data, ref dataLength);
                     if (0 == res)
                     {
-                        ret.Add(new string(name.ToCharArray()));
+                        ret.Add(name.Substring(0, nameLength));
                     }
                 }
 

@@ -7,6 +7,8 @@
 #include <stdlib.h>
 #include <string.h>
 #include <strings.h>
+#include <sys/eventfd.h>
+#include <unistd.h>
 
 #define E_FAIL 0x80004005u
 #define ERROR_FILE_NOT_FOUND 2
@@ -14,12 +16,19 @@
 #define ERROR_NO_MORE_ITEMS 259
 
 static char *device; /* the device's registry file, read at CeRapiInitEx */
+static int event = -1; /* heRapiInit, an eventfd that WaitForSingleObject of kernel32.c polls */
 
+/* With a device, hrRapiInit is set and heRapiInit signalled at once; with none, heRapiInit
+ * stays unsignalled, as while RAPI waits for a device to connect. */
 void CeRapiInitEx(void *init)
 {
     const char *path = getenv("RAPI_DEVICE");
     FILE *f = path ? fopen(path, "rb") : NULL;
-    uint32_t hr = E_FAIL;
+    uint32_t hr = E_FAIL, handle;
+    if (event < 0)
+        event = eventfd(0, 0);
+    handle = (uint32_t)event;
+    memcpy((char *)init + 4, &handle, sizeof handle); /* heRapiInit; a handle's upper half is unused */
     if (f) {
         fseek(f, 0, SEEK_END);
         long size = ftell(f);
@@ -29,14 +38,17 @@ void CeRapiInitEx(void *init)
         if (fread(device, 1, size, f) == (size_t)size)
             hr = 0;
         fclose(f);
+        memcpy((char *)init + 8, &hr, sizeof hr); /* hrRapiInit */
+        eventfd_write(event, 1);
     }
-    memcpy((char *)init + 8, &hr, sizeof hr); /* hrRapiInit */
 }
 
 int CeRapiUninit(void)
 {
     free(device);
     device = NULL;
+    close(event);
+    event = -1;
     return 0;
 }
 

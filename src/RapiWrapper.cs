@@ -121,7 +121,7 @@ namespace ZalriDor.CustomInstallLib
 
         #region Members
 
-        private bool _initHandle;
+        private bool _initialized;
 
         #endregion
 
@@ -140,8 +140,8 @@ namespace ZalriDor.CustomInstallLib
             // hrRapiInit is set only when heRapiInit is signalled, so success needs that signal in
             // time and then hrRapiInit being zero. Any other result leaves the wrapper
             // uninitialised, so Uninit does nothing.
-            _initHandle = (WAIT_OBJECT_0 == WaitForSingleObject(init.heRapiInit, _initTimeout)) && (0 == init.hrRapiInit);
-            return _initHandle;
+            _initialized = (WAIT_OBJECT_0 == WaitForSingleObject(init.heRapiInit, _initTimeout)) && (0 == init.hrRapiInit);
+            return _initialized;
         }
 
         /// <summary>
@@ -152,10 +152,10 @@ namespace ZalriDor.CustomInstallLib
         {
             // CeRapiUninit runs only after a successful Init. Clearing the flag makes repeated
             // Uninit or Dispose calls no-ops.
-            if (_initHandle) // if RAPI started.
+            if (_initialized) // if RAPI started.
             {
                 CeRapiUninit();// terminates and cleans up an existing RAPI connection
-                _initHandle = false;
+                _initialized = false;
             }
         }
 

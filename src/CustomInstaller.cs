@@ -153,13 +153,13 @@ namespace ZalriDor.CustomInstallLib
             get
             {
                 RegistryKey key = null;
-                string versMgrPath = null;
+                string appMgrPath = null;
                 try
                 {
                     key = Registry.LocalMachine.OpenSubKey(_ceAppMgrRegistryPath);
                     if (key != null)
                     {
-                        versMgrPath = (string)key.GetValue("");
+                        appMgrPath = (string)key.GetValue("");
                     }
                     else
                     {
@@ -180,7 +180,7 @@ namespace ZalriDor.CustomInstallLib
                     }
                 }
 
-                return versMgrPath;
+                return appMgrPath;
             }
         }
 

@@ -206,18 +206,18 @@ namespace ZalriDor.CustomInstallLib
                 var cfVersList = rapi.GetCFVersions();
                 if (cfVersList.Count > 0)
                 {
-                    int cfMajorVers;
+                    int cfVersNumber;
                     foreach (var cv in cfVersList)
                     {
                         string[] vers = cv.Split(new char[] { '.' });
 
-                        if (int.TryParse(vers[0], out cfMajorVers))
+                        if (int.TryParse(vers[0], out cfVersNumber))
                         {
-                            if (cfMajorVers >= 3)
+                            if (cfVersNumber >= 3)
                             {
-                                if (int.TryParse(vers[1], out cfMajorVers))
+                                if (int.TryParse(vers[1], out cfVersNumber))
                                 {
-                                    fRes = cfMajorVers >= 5;
+                                    fRes = cfVersNumber >= 5;
                                     if (fRes)
                                         break;
                                 }

@@ -86,7 +86,7 @@ namespace ZalriDor.CustomInstallLib
 
         #endregion
 
-        #region Custom methods
+        #region DLL methods
 
         [DllImport("user32.dll", SetLastError = true)]
         static extern IntPtr FindWindow(string lpClassName, string lpWindowName);
